@@ -1025,7 +1025,7 @@ namespace VerticalPlatformAdminUpdate
         private void WriteLogToFile(string message)
         {
             string path = System.Reflection.Assembly.GetExecutingAssembly().Location;
-            string setupDirectory = path.Substring(0, path.LastIndexOf(@"\")) + "\\Logs\\";
+            string setupDirectory = path.Substring(0, path.LastIndexOf(Path.DirectorySeparatorChar)) + "\\Logs\\";
 
             if (!System.IO.Directory.Exists(setupDirectory))
             {

@@ -1,0 +1,1 @@
+INSERT OR REPLACE INTO adminMetaData (name, value) VALUES (@name, @value);

@@ -1,0 +1,1 @@
+SELECT value FROM adminMetaData WHERE name = @name;

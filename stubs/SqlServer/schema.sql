@@ -1,0 +1,1 @@
+CREATE TABLE IF NOT EXISTS adminMetaData (name TEXT PRIMARY KEY, value TEXT);
