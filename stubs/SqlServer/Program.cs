@@ -7,7 +7,7 @@ using System.Text.Json;
 using Microsoft.Data.Sqlite;
 
 var settings = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-foreach (JsonProperty setting in JsonDocument.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "settings.json"))).RootElement.EnumerateObject())
+foreach (JsonProperty setting in JsonDocument.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "settings.json")), new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip }).RootElement.EnumerateObject())
 {
     settings[setting.Name] = setting.Value.ToString();
 }
