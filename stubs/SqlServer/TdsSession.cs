@@ -272,40 +272,17 @@ class TdsSession
         }
     }
 
-    /// <summary>A parameter value of a character type, as System.Data.SqlClient sends strings.</summary>
+    /// <summary>An nvarchar parameter value, as System.Data.SqlClient sends strings of up to 4000 characters.</summary>
     static object ReadValue(BinaryReader reader)
     {
         byte type = reader.ReadByte();
-        if (type != 0xE7 && type != 0xA7 && type != 0xEF && type != 0xAF)
+        if (type != 0xE7)
         {
-            throw new NotSupportedException("The SQL Server stand-in takes only character parameters, not type 0x" + type.ToString("X2") + ".");
+            throw new NotSupportedException("The SQL Server stand-in takes only nvarchar parameters, not type 0x" + type.ToString("X2") + ".");
         }
-        ushort maxLength = reader.ReadUInt16();
-        reader.ReadBytes(5);
-        byte[] value;
-        if (maxLength == 0xFFFF)
-        {
-            if (reader.ReadUInt64() == ulong.MaxValue)
-            {
-                return DBNull.Value;
-            }
-            var chunks = new MemoryStream();
-            for (int length = reader.ReadInt32(); length > 0; length = reader.ReadInt32())
-            {
-                chunks.Write(reader.ReadBytes(length));
-            }
-            value = chunks.ToArray();
-        }
-        else
-        {
-            ushort length = reader.ReadUInt16();
-            if (length == 0xFFFF)
-            {
-                return DBNull.Value;
-            }
-            value = reader.ReadBytes(length);
-        }
-        return (type == 0xE7 || type == 0xEF ? Encoding.Unicode : Encoding.Latin1).GetString(value);
+        reader.ReadBytes(2 + 5);
+        ushort length = reader.ReadUInt16();
+        return length == 0xFFFF ? DBNull.Value : Encoding.Unicode.GetString(reader.ReadBytes(length));
     }
 
     static void WriteDone(BinaryWriter reply, byte token, ushort status, long count)
