@@ -36,6 +36,7 @@ namespace VerticalPlatformAdminUpdate
         private System.Windows.Forms.Button btnClearLog;
         private bool _isUpdateSuccessfull = false;
         private string _vpAdminRootPath;
+        private Thread _updateThread;
 
         public VpAdminUpdate()
         {
@@ -93,8 +94,8 @@ namespace VerticalPlatformAdminUpdate
         }
 
         /// <summary>
-        /// Called after a folder is picked. _vpAdminRootPath is copied from the path box here, and
-        /// the file steps use that copy as the target root.
+        /// Called after a folder is picked. _vpAdminRootPath is copied from the path box here and
+        /// again when Update is pressed, and the file steps use that copy as the target root.
         /// </summary>
         private void ShowSettings()
         {
@@ -170,10 +171,11 @@ namespace VerticalPlatformAdminUpdate
 
         private void btnUpdate_Click(object sender, System.EventArgs e)
         {
-            if (IsVerticalPlatformAdminFound())
+            if ((_updateThread == null || !_updateThread.IsAlive) && IsVerticalPlatformAdminFound())
             {
-                Thread startThread = new Thread(new ThreadStart(this.DoUpdate));
-                startThread.Start();
+                _vpAdminRootPath = txtPath.Text;
+                _updateThread = new Thread(new ThreadStart(this.DoUpdate));
+                _updateThread.Start();
             }
         }
 
@@ -564,7 +566,7 @@ namespace VerticalPlatformAdminUpdate
         private void UpdateModifiedFiles()
         {
             XmlDocument xd = new XmlDocument();
-            string basePath = txtPath.Text + "\\";
+            string basePath = _vpAdminRootPath + "\\";
 
             if (System.IO.File.Exists(GetFileMapXml()))
             {
@@ -710,7 +712,7 @@ namespace VerticalPlatformAdminUpdate
                             if (version1.CompareTo(databaseVersion) > 0 && result <= 0)
                             {
                                 WriteLog("Executing script file " + scriptFiles[version1].Substring(scriptFiles[version1].LastIndexOf(@"\") + 1));
-                                string scriptText = new System.IO.FileInfo(scriptFiles[version1]).OpenText().ReadToEnd();
+                                string scriptText = System.IO.File.ReadAllText(scriptFiles[version1]);
                                 // An empty script is logged and skipped. It does not count as a
                                 // failure.
                                 if (!string.IsNullOrEmpty(scriptText))
@@ -772,6 +774,7 @@ namespace VerticalPlatformAdminUpdate
             {
                 WriteLog("Could not update the current version to database.");
                 WriteLog(e.ToString());
+                this._isUpdateSuccessfull = false;
             }
         }
 

@@ -10,7 +10,7 @@ namespace VerticalPlatformAdminUpdate.Tests
     public class ErrorPathTests
     {
         [Fact]
-        public void FailingScriptRollsBackTheRunAndKeepsBothVersions()
+        public void FailingScriptOrVersionRecordFailsTheUpdateAndKeepsTheVersions()
         {
             using (Harness harness = new Harness())
             {
@@ -30,6 +30,19 @@ namespace VerticalPlatformAdminUpdate.Tests
                 Assert.StartsWith("SQL Server Error: ", harness.Boxes[0]);
                 Assert.Equal("Update Status: VerticalPlatform Admin Application updation failded.", harness.Boxes[1]);
                 Assert.Throws<SqlException>(() => harness.Sql("INSERT INTO release2 (id) VALUES (1)"));
+                Assert.Equal("1.0.0.1", harness.MetaData("Version"));
+                Assert.Contains("<add key=\"Version\" value=\"1.0.0.1\"/>", File.ReadAllText(Path.Combine(harness.Site, "Web.config")));
+
+                // The scripts now commit, but the database refuses to record the new version.
+                Write("Scripts/script_1.0.0.3.sql", "CREATE TABLE release3 (id INTEGER);");
+                harness.Sql("CREATE TRIGGER refuse BEFORE INSERT ON adminMetaData BEGIN SELECT RAISE(ABORT, 'denied'); END");
+                harness.Run(form =>
+                {
+                    Open(form, harness.Site);
+                    harness.Update(form);
+                });
+
+                Assert.Equal("Update Status: VerticalPlatform Admin Application updation failded.", harness.Boxes.Last());
                 Assert.Equal("1.0.0.1", harness.MetaData("Version"));
                 Assert.Contains("<add key=\"Version\" value=\"1.0.0.1\"/>", File.ReadAllText(Path.Combine(harness.Site, "Web.config")));
             }

@@ -114,10 +114,15 @@ namespace VerticalPlatformAdminUpdate.Tests
                 Write("DeleteFiles.xml", "<Files><File><Name>old.txt</Name><Path>Files</Path></File></Files>");
                 Write("Files/old.txt", "");
                 DateTime start = DateTime.Now.AddMinutes(-1);
+                string browsed = Path.Combine(Path.GetDirectoryName(harness.Site), "browsed");
+                Directory.CreateDirectory(browsed);
+                File.Copy(Path.Combine(harness.Site, "Web.config"), Path.Combine(browsed, "Web.config"));
 
                 harness.Run(form =>
                 {
-                    Open(form, harness.Site);
+                    // Another folder browsed to first, then the site's path typed in.
+                    Open(form, browsed);
+                    Control<TextBox>(form, "txtPath").Text = harness.Site;
                     harness.Update(form);
                     Assert.Equal("Version : 1.0.0.3", Control<Label>(form, "lblVersion").Text);
                 });
@@ -159,6 +164,7 @@ namespace VerticalPlatformAdminUpdate.Tests
                 harness.Run(form =>
                 {
                     Open(form, harness.Site);
+                    Click(form, "btnUpdate"); // pressed twice, it updates once
                     harness.Update(form);
                     Assert.Equal("new", File.ReadAllText(Path.Combine(harness.Site, "admin/new.aspx")));
                     Assert.False(File.Exists(Path.Combine(harness.Site, "admin/gone.aspx")));
