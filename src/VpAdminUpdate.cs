@@ -192,14 +192,14 @@ namespace VerticalPlatformAdminUpdate
         /// </summary>
         private bool IsUpdateAllFiles()
         {
-            Version major = GetCurrentVersion();
+            Version currentVersion = GetCurrentVersion();
             Version update = GetNewVersion();
-            if (major == null || update == null)
+            if (currentVersion == null || update == null)
             {
                 this._isUpdateSuccessfull = false;
                 return false;
             }
-            int res = update.CompareTo(major);
+            int res = update.CompareTo(currentVersion);
             if (res == 0)
             {
                 WriteLog("VerticalPlatform Admin Application is upto date");
@@ -247,14 +247,14 @@ namespace VerticalPlatformAdminUpdate
 
         private bool IsUpdateModifiedFiles()
         {
-            Version major = GetCurrentVersion();
+            Version currentVersion = GetCurrentVersion();
             Version update = GetNewVersion();
-            if (major == null || update == null)
+            if (currentVersion == null || update == null)
             {
                 this._isUpdateSuccessfull = false;
                 return false;
             }
-            int res = update.CompareTo(major);
+            int res = update.CompareTo(currentVersion);
             if (res == 0)
             {
                 WriteLog("VerticalPlatform Admin Application is upto date");
@@ -262,7 +262,7 @@ namespace VerticalPlatformAdminUpdate
             }
             else if (res > 0)
             {
-                if (update.Revision == major.Revision + 1)
+                if (update.Revision == currentVersion.Revision + 1)
                 {
                     return true;
                 }
@@ -608,7 +608,7 @@ namespace VerticalPlatformAdminUpdate
         private Version GetCurrentDatabaseVersion()
         {
             string versionText = "0.0.0.0";
-            Version interfaceVersion = null;
+            Version databaseVersion = null;
             try
             {
                 using (SqlConnection conn = new SqlConnection(GetConnectionString()))
@@ -634,14 +634,14 @@ namespace VerticalPlatformAdminUpdate
 
             try
             {
-                interfaceVersion = new Version(versionText);
+                databaseVersion = new Version(versionText);
             }
             catch (Exception e)
             {
                 WriteLog("Could not create the current databse version.");
                 WriteLog(e.ToString());
             }
-            return interfaceVersion;
+            return databaseVersion;
         }
 
         private string GetScriptsPath()
@@ -706,13 +706,13 @@ namespace VerticalPlatformAdminUpdate
                         // script run in this pass, so the database is never left between two
                         // versions.
                         smoServer.ConnectionContext.BeginTransaction();
-                        foreach (Version version1 in scriptFiles.Keys)
+                        foreach (Version scriptVersion in scriptFiles.Keys)
                         {
-                            result = version1.CompareTo(version);
-                            if (version1.CompareTo(databaseVersion) > 0 && result <= 0)
+                            result = scriptVersion.CompareTo(version);
+                            if (scriptVersion.CompareTo(databaseVersion) > 0 && result <= 0)
                             {
-                                WriteLog("Executing script file " + scriptFiles[version1].Substring(scriptFiles[version1].LastIndexOf(@"\") + 1));
-                                string scriptText = System.IO.File.ReadAllText(scriptFiles[version1]);
+                                WriteLog("Executing script file " + scriptFiles[scriptVersion].Substring(scriptFiles[scriptVersion].LastIndexOf(@"\") + 1));
+                                string scriptText = System.IO.File.ReadAllText(scriptFiles[scriptVersion]);
                                 // An empty script is logged and skipped. It does not count as a
                                 // failure.
                                 if (!string.IsNullOrEmpty(scriptText))
