@@ -181,9 +181,7 @@ namespace VerticalPlatformAdminUpdate
 
         private string GetFileMapXml()
         {
-            string bp = AppDomain.CurrentDomain.BaseDirectory;
-
-            return bp + @"FileMap.xml";
+            return AppDomain.CurrentDomain.BaseDirectory + @"FileMap.xml";
         }
 
         /// <summary>
@@ -646,8 +644,7 @@ namespace VerticalPlatformAdminUpdate
 
         private string GetScriptsPath()
         {
-            string basepath = AppDomain.CurrentDomain.BaseDirectory;
-            return basepath + "Scripts";
+            return AppDomain.CurrentDomain.BaseDirectory + "Scripts";
         }
         /// <summary>
         /// Script files must be named "script_&lt;version&gt;.sql". The text after the first '_' is
@@ -670,7 +667,6 @@ namespace VerticalPlatformAdminUpdate
                 // SortedList keeps the keys in ascending Version order. That is the order in which
                 // the scripts execute.
                 SortedList<Version, string> scriptFiles = new SortedList<Version, string>();
-                int result;
                 foreach (string s in files)
                 {
                     FileInfo file = new FileInfo(s);
@@ -694,8 +690,6 @@ namespace VerticalPlatformAdminUpdate
                     WriteLog("Found script file " + scriptFiles[v]);
                 }
 
-                result = 0;
-
                 using (Microsoft.Data.SqlClient.SqlConnection myConnection = new Microsoft.Data.SqlClient.SqlConnection(GetConnectionString()))
                 {
                     Microsoft.SqlServer.Management.Smo.Server smoServer = new Microsoft.SqlServer.Management.Smo.Server(new Microsoft.SqlServer.Management.Common.ServerConnection(myConnection));
@@ -708,8 +702,7 @@ namespace VerticalPlatformAdminUpdate
                         smoServer.ConnectionContext.BeginTransaction();
                         foreach (Version scriptVersion in scriptFiles.Keys)
                         {
-                            result = scriptVersion.CompareTo(version);
-                            if (scriptVersion.CompareTo(databaseVersion) > 0 && result <= 0)
+                            if (scriptVersion.CompareTo(databaseVersion) > 0 && scriptVersion.CompareTo(version) <= 0)
                             {
                                 WriteLog("Executing script file " + scriptFiles[scriptVersion].Substring(scriptFiles[scriptVersion].LastIndexOf(@"\") + 1));
                                 string scriptText = System.IO.File.ReadAllText(scriptFiles[scriptVersion]);
@@ -1055,9 +1048,7 @@ namespace VerticalPlatformAdminUpdate
 
         private string GetDeleteFileXml()
         {
-            string bp = AppDomain.CurrentDomain.BaseDirectory;
-
-            return bp + @"DeleteFiles.xml";
+            return AppDomain.CurrentDomain.BaseDirectory + @"DeleteFiles.xml";
         }
 
         /// <summary>
